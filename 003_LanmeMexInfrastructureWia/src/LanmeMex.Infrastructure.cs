@@ -9,7 +9,7 @@ namespace LanmeMex.Infrastructure.Wia
     {
         private int ReadResolution(dynamic item, int fallbackDpi)
         {
-            dynamic property = this.TryGetIntProperty(item.Properties, "Horizontal Resolution");
+            dynamic property = TryGetIntProperty(item.Properties, "Horizontal Resolution");
             // A zero or negative reading counts as unreported and falls back to the default.
             return property > 0 ? property : fallbackDpi;
         }

@@ -1,6 +1,5 @@
 using LanmeMex.Application.Interfaces;
 using LanmeMex.Domain.Enums;
-using LanmeMex.Domain.Exceptions;
 using LanmeMex.Domain.Models;
 
 namespace LanmeMex.Infrastructure.Wia;

@@ -1,6 +1,4 @@
-using LanmeMex.Application.Common;
 using LanmeMex.Application.Interfaces;
-using LanmeMex.Domain.Entities;
 using LanmeMex.Domain.Enums;
 
 namespace LanmeMex.Infrastructure.Wia;

@@ -1,4 +1,3 @@
-using LanmeMex.Application.DTOs;
 using LanmeMex.Application.Interfaces;
 using System.Runtime.InteropServices;
 

@@ -8,18 +8,45 @@ namespace LanmeMex.Infrastructure.Wia;
 /// <summary>
 /// Implementa descoberta e digitalização usando Microsoft WIA 2.0 (Photo Acquisition via WIA COM).
 /// </summary>
-public sealed class WiaScannerService : IWiaScanner
+public sealed partial class WiaScannerService : IWiaScanner
 {
     public Task<IReadOnlyList<ScannerInfo>> DiscoverAsync(CancellationToken cancellationToken = default)
     {
         // WIA is used through COM, so discovery runs on an STA thread through StaThreadRunner
         // rather than on the caller's thread.
-        return StaThreadRunner.RunAsync(() => WiaWrapper.DiscoverScanners(), cancellationToken);
-    }
+        return StaThreadRunner.RunAsync<IReadOnlyList<ScannerInfo>>(() =>
+        {
+            const int wiaDeviceTypeScanner = 1;
+            dynamic manager = CreateDeviceManager() ?? throw new InvalidOperationException("WIA Device Manager não está disponível neste sistema.");
+            var scanners = new List<ScannerInfo>();
 
-    public Task<ScanPage> ScanAsync(ScannerInfo scanner, ScanSettings settings, CancellationToken cancellationToken = default)
-    {
-        return StaThreadRunner.RunAsync(() => WiaWrapper.Scan(scanner, settings), cancellationToken);
+            try
+            {
+                // WIA collections are 1-based; cameras and other device types are skipped.
+                var count = (int)manager.DeviceInfos.Count;
+                for (var index = 1; index <= count; index++)
+                {
+                    dynamic deviceInfo = manager.DeviceInfos[index];
+                    try
+                    {
+                        if ((int)deviceInfo.Type == wiaDeviceTypeScanner)
+                        {
+                            scanners.Add((ScannerInfo)BuildScannerInfo(deviceInfo, index));
+                        }
+                    }
+                    finally
+                    {
+                        ReleaseComObject(deviceInfo);
+                    }
+                }
+            }
+            finally
+            {
+                ReleaseComObject(manager);
+            }
+
+            return scanners;
+        }, cancellationToken);
     }
 }
 

@@ -9,6 +9,16 @@ namespace LanmeMex.Infrastructure.Wia;
 
 public sealed partial class WiaScannerService : IWiaScanner
 {
+    // Width and height, in pixels, of the small scan window used when a resolution is retried.
+    private const int MinimumExtentPixels = 100;
+
+    private readonly ILoggerService _logger;
+
+    public WiaScannerService(ILoggerService logger)
+    {
+        _logger = logger;
+    }
+
     public Task<ScanPage> ScanAsync(ScannerInfo scanner, ScanSettings settings, CancellationToken cancellationToken = default)
     {
         return StaThreadRunner.RunAsync(() =>

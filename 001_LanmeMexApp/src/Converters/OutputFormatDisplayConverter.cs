@@ -21,7 +21,7 @@ public sealed class OutputFormatDisplayConverter : IValueConverter
                 OutputFormat.Png    => "PNG",
                 OutputFormat.Jpeg   => "JPEG",
                 OutputFormat.Pdf    => "PDF",
-                OutputFormat.PdfOcr => "PDF pesquisável",
+                OutputFormat.SearchablePdf => "PDF pesquisável",
                 OutputFormat.Tiff   => "TIFF",
                 _                   => f.ToString(),
             }

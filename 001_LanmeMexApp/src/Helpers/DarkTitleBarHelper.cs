@@ -69,7 +69,7 @@ internal static class DarkTitleBarHelper
     {
         // Only windows in this collection at call time are updated. A window opened later needs
         // its own Apply call to pick up UseDark.
-        foreach (Window window in Application.Current.Windows)
+        foreach (Window window in System.Windows.Application.Current.Windows)
         {
             Apply(window);
         }

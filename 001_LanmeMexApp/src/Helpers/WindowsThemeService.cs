@@ -43,7 +43,7 @@ public sealed class WindowsThemeService : IThemeService
             ? new Uri("Themes/Dark.xaml", UriKind.Relative)
             : new Uri("Themes/Light.xaml", UriKind.Relative);
 
-        Collection<ResourceDictionary> merged = Application.Current.Resources.MergedDictionaries;
+        Collection<ResourceDictionary> merged = System.Windows.Application.Current.Resources.MergedDictionaries;
         // Matched by file-name suffix so only the previous theme dictionary is replaced and other
         // merged dictionaries stay. Only the first match is removed.
         ResourceDictionary? existing = merged.FirstOrDefault(static d =>

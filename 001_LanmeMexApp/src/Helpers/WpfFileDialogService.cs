@@ -1,3 +1,4 @@
+using System.IO;
 using LanmeMex.Domain.Enums;
 using Microsoft.Win32;
 
@@ -18,7 +19,7 @@ public sealed class WpfFileDialogService : IFileDialogService
             OutputFormat.Png    => ("png",  "Imagem PNG (*.png)|*.png"),
             OutputFormat.Jpeg   => ("jpg",  "Imagem JPEG (*.jpg)|*.jpg"),
             OutputFormat.Tiff   => ("tiff", "Imagem TIFF (*.tiff)|*.tiff"),
-            OutputFormat.PdfOcr => ("pdf",  "PDF pesquisável (*.pdf)|*.pdf"),
+            OutputFormat.SearchablePdf => ("pdf",  "PDF pesquisável (*.pdf)|*.pdf"),
             _                   => ("pdf",  "Documento PDF (*.pdf)|*.pdf"),
         };
 

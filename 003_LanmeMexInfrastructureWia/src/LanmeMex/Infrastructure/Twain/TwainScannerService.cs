@@ -241,7 +241,7 @@ public sealed class TwainScannerService : ITwainScanner
         var pixelType = settings.ColorMode switch
         {
             ColorMode.Grayscale => PixelType.Gray,
-            ColorMode.Bw => PixelType.BlackWhite,
+            ColorMode.BlackAndWhite => PixelType.BlackWhite,
             _ => PixelType.RGB
         };
 

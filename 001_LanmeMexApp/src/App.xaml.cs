@@ -1,0 +1,5 @@
+namespace LanmeMex.App;
+
+public partial class App : System.Windows.Application
+{
+}
