@@ -23,7 +23,9 @@ public sealed class ImageService : IImageService
             3 => RotateFlipType.Rotate270FlipNone,
             _ => RotateFlipType.RotateNoneFlipNone
         };
-        return Transform(imageData, bitmap => bitmap.RotateFlip(rotation));
+        using var bitmap = Load(imageData);
+        bitmap.RotateFlip(rotation);
+        return EncodePng(bitmap);
     }
 
     public byte[] Mirror(byte[] imageData)
@@ -73,13 +75,6 @@ public sealed class ImageService : IImageService
                     throw new NotSupportedException($"O formato {format} é salvo pelo serviço de PDF.");
             }
         }, cancellationToken);
-
-    private static byte[] Transform(byte[] imageData, Action<Bitmap> change)
-    {
-        using var bitmap = Load(imageData);
-        change(bitmap);
-        return EncodePng(bitmap);
-    }
 
     private static Bitmap Load(byte[] imageData)
     {
