@@ -160,12 +160,14 @@ public sealed class TwainScannerService : ITwainScanner
 
         session.SourceDisabled += (_, _) => Cleanup();
 
-        using var _ = cancellationToken.Register(() =>
+        // The callback is posted to this thread's message loop, as the session's events are, so
+        // Cleanup and its ExitThread run on the scan thread and not on the thread that cancels.
+        using var _ = cancellationToken.Register(() => session.SynchronizationContext.Post(state =>
         {
             // A failure already recorded takes priority over cancellation.
             failure ??= new OperationCanceledException(cancellationToken);
             Cleanup();
-        });
+        }, null));
 
         try
         {
