@@ -18,11 +18,15 @@ public sealed partial class WiaScannerService : IWiaScanner
             // Shrinking the scan window to a small area at the origin keeps the current extents
             // from exceeding the bed at the new resolution, which is a likely reason the first
             // attempt was rejected. The Quiet setters let the retry proceed even if some of these
-            // properties are refused.
-            TrySetPropertyQuiet(item.Properties, "Horizontal Start Position", 0);
-            TrySetPropertyQuiet(item.Properties, "Vertical Start Position", 0);
-            TrySetPropertyQuiet(item.Properties, "Horizontal Extent", MinimumExtentPixels);
-            TrySetPropertyQuiet(item.Properties, "Vertical Extent", MinimumExtentPixels);
+            // properties are refused. The window is shrunk only when the bed size can be read, as
+            // TryAlignExtentsToBedSize below then widens it again to the whole bed.
+            if (TryGetIntProperty(device.Properties, "Horizontal Bed Size") > 0 && TryGetIntProperty(device.Properties, "Vertical Bed Size") > 0)
+            {
+                TrySetPropertyQuiet(item.Properties, "Horizontal Start Position", 0);
+                TrySetPropertyQuiet(item.Properties, "Vertical Start Position", 0);
+                TrySetPropertyQuiet(item.Properties, "Horizontal Extent", MinimumExtentPixels);
+                TrySetPropertyQuiet(item.Properties, "Vertical Extent", MinimumExtentPixels);
+            }
             SetResolutionProperties(item, dpi);
             resolution = ReadResolution(item, dpi);
         }

@@ -70,7 +70,8 @@ internal static class WiaWrapper
 
         var manager = Activator.CreateInstance(managerType)!;
 
-        var devices = (IEnumerable<object?>)managerType.GetProperty("DeviceInfos")!.GetValue(manager)!;
+        // The collection is read through IDispatch, as reflection on the COM type finds no property.
+        var devices = (System.Collections.IEnumerable)InvokeProperty<object>(manager, "DeviceInfos");
 
         var scanners = new List<ScannerInfo>();
 
@@ -89,10 +90,10 @@ internal static class WiaWrapper
             // Connect opens the device so its properties can be read; this can fail for a busy or
             // unplugged device and then aborts the whole discovery.
             var storageInfo = InvokeMethod(deviceInfo, "Connect");
-            var name = InvokeProperty<string>(storageInfo, "Properties");
 
             // Determinar reais capacidades consultando propriedades WIA do dispositivo.
             var deviceProperties = InvokeProperty<object>(storageInfo, "Properties");
+            var name = InvokeProperty<string>(InvokeIndexer(deviceProperties, "Name"), "Value");
             // SafeGetInt32 returns 0 when the property is absent, so a device without it reports
             // no feeder support.
             var canFeeder = SafeGetInt32(deviceProperties, DpsCapabilities.WIA_DPS_DEVICE_TYPE_ADF);
@@ -110,8 +111,14 @@ internal static class WiaWrapper
                 SupportsAdfDuplex = canDuplex,
                 SupportedResolutions = [75, 100, 150, 200, 300, 600, 1200]
             });
+
+            ReleaseComObject(deviceProperties);
+            ReleaseComObject(storageInfo);
+            ReleaseComObject(deviceInfo);
         }
 
+        ReleaseComObject(devices);
+        ReleaseComObject(manager);
         return scanners;
     }
 
@@ -120,42 +127,45 @@ internal static class WiaWrapper
         // Discovery already threw when WIA was missing, so a scan assumes the ProgID resolves.
         var managerType = Type.GetTypeFromProgID(WIA_DEVICESERVICE_MANAGER)!;
         var manager = Activator.CreateInstance(managerType)!;
-
-        var devices = (IEnumerable<object?>)managerType.GetProperty("DeviceInfos")!.GetValue(manager)!;
         object? targetDevice = null;
-
-        foreach (var device in devices)
-        {
-            if (device is null) continue;
-
-            var deviceId = InvokeProperty<string>(device, "DeviceID");
-            // IDs are compared case-insensitively; only the first matching device is connected.
-            if (!string.Equals(deviceId, scanner.Id, StringComparison.OrdinalIgnoreCase)) continue;
-
-            targetDevice = InvokeMethod(device, "Connect");
-            break;
-        }
-
-        if (targetDevice is null)
-        {
-            throw new InvalidOperationException($"Scanner '{scanner.Name}' não foi encontrado.");
-        }
-
-        // Configurar propriedades do dispositivo (ADF vs flatbed, duplex).
-        ApplyDeviceProperties(targetDevice, settings);
-
-        // Adquirir imagem. scanSource=1 → Feeder (ADF); scanSource=2 → Flatbed.
-        var scanSource = settings.Source == ScanSource.Flatbed ? 2 : 1;
-
-        // A interface interativa do Windows pode bloquear silenciosamente em alguns dispositivos.
-        // Entrada normal: WIA lida com pixels e nomea o item sem expor a UI modal do aplicativo.
-        var items = InvokeMethod(targetDevice, "Scan", scanSource);
-        // WIA collections are 1-based, so index 1 is the first scanned item, not the second.
-        var firstItem = InvokeIndexer(items, 1);
-        var stream = InvokeMethod(firstItem, "Transfer", WIA_FORMAT_BMP);
+        object? items = null;
+        object? firstItem = null;
+        object? stream = null;
 
         try
         {
+            var devices = (System.Collections.IEnumerable)InvokeProperty<object>(manager, "DeviceInfos");
+
+            foreach (var device in devices)
+            {
+                if (device is null) continue;
+
+                var deviceId = InvokeProperty<string>(device, "DeviceID");
+                // IDs are compared case-insensitively; only the first matching device is connected.
+                if (!string.Equals(deviceId, scanner.Id, StringComparison.OrdinalIgnoreCase)) continue;
+
+                targetDevice = InvokeMethod(device, "Connect");
+                break;
+            }
+
+            if (targetDevice is null)
+            {
+                throw new InvalidOperationException($"Scanner '{scanner.Name}' não foi encontrado.");
+            }
+
+            // Configurar propriedades do dispositivo (ADF vs flatbed, duplex).
+            ApplyDeviceProperties(targetDevice, settings);
+
+            // Adquirir imagem. scanSource=1 → Feeder (ADF); scanSource=2 → Flatbed.
+            var scanSource = settings.Source == ScanSource.Flatbed ? 2 : 1;
+
+            // A interface interativa do Windows pode bloquear silenciosamente em alguns dispositivos.
+            // Entrada normal: WIA lida com pixels e nomea o item sem expor a UI modal do aplicativo.
+            items = InvokeMethod(targetDevice, "Scan", scanSource);
+            // WIA collections are 1-based, so index 1 is the first scanned item, not the second.
+            firstItem = InvokeIndexer(items, 1);
+            stream = InvokeMethod(firstItem, "Transfer", WIA_FORMAT_BMP);
+
             return new ScanPage
             {
                 ImageData = ReadBinaryStream(stream),
@@ -164,8 +174,9 @@ internal static class WiaWrapper
         }
         finally
         {
-            // Released in reverse order of acquisition; the finally runs even when reading the
-            // stream throws, so the COM objects are not left alive after a failed read.
+            // Released in reverse order of acquisition; the finally runs even when finding the
+            // device, scanning, transferring or reading throws, so the COM objects are not left
+            // alive after a failure; those never reached are still null.
             ReleaseComObject(stream);
             ReleaseComObject(firstItem);
             ReleaseComObject(items);
@@ -182,12 +193,12 @@ internal static class WiaWrapper
     // ------------------------------
     // COM late-binding helpers
     // ------------------------------
-    private const int WIA_FORMAT_BMP = 42; // Bitmap
+    private const string WIA_FORMAT_BMP = "{B96B3CAB-0728-11D3-9D7B-0000F81EF32E}"; // Bitmap
 
     /// <summary>
-    /// A null arg calls the member with no arguments; otherwise the single int is passed.
+    /// A null arg calls the member with no arguments; otherwise the single argument is passed.
     /// </summary>
-    private static object InvokeMethod(object target, string name, int? arg = null)
+    private static object InvokeMethod(object target, string name, object? arg = null)
     {
         return arg is null
             ? target.GetType().InvokeMember(name, System.Reflection.BindingFlags.InvokeMethod, null, target, null)!
@@ -199,7 +210,7 @@ internal static class WiaWrapper
         return (T)target.GetType().InvokeMember(name, System.Reflection.BindingFlags.GetProperty, null, target, null)!;
     }
 
-    private static object InvokeIndexer(object target, int index)
+    private static object InvokeIndexer(object target, object index)
     {
         return target.GetType().InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, target, new object[] { index })!;
     }
@@ -232,8 +243,8 @@ internal static class WiaWrapper
     }
 
     /// <summary>
-    /// An int is true only when it equals 1; a string must parse as a boolean; otherwise the named
-    /// sub-item is read when subName is given.
+    /// An int holds the document-handling flags and is true when the duplex flag (0x0004) is set;
+    /// a string must parse as a boolean; otherwise the named sub-item is read when subName is given.
     /// </summary>
     private static bool SafeGetBool(object collection, object propertyName, string subName = "")
     {
@@ -243,7 +254,7 @@ internal static class WiaWrapper
                 .InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, collection, [propertyName])!;
             var value = InvokeProperty<object>(item, "Value");
 
-            if (value is int i) return i == 1;
+            if (value is int i) return (i & 0x0004) != 0;
             if (value is string s) return bool.TryParse(s, out var b) && b;
 
             // IManyPortsSelect / document handling é SUBITEM da propriedade pai.
