@@ -59,13 +59,13 @@ internal static class WiaWrapper
     // Constantes WIA 2.0 / DeviceType
     private const int WIA_DEVICE_TYPE_SCANNER = 1;
 
-    private const string WIA_DEVICESERVICE_MANAGER = "WIA.DeviceManager";
+    private const string WIA_DEVICE_MANAGER = "WIA.DeviceManager";
 
     public static IReadOnlyList<ScannerInfo> DiscoverScanners()
     {
         // A null type means the WIA.DeviceManager ProgID is not registered, so discovery fails
         // with a clear message instead of a null reference later.
-        var managerType = Type.GetTypeFromProgID(WIA_DEVICESERVICE_MANAGER)
+        var managerType = Type.GetTypeFromProgID(WIA_DEVICE_MANAGER)
                           ?? throw new InvalidOperationException("WIA não está disponível neste sistema.");
 
         var manager = Activator.CreateInstance(managerType)!;
@@ -89,17 +89,17 @@ internal static class WiaWrapper
             var deviceId = InvokeProperty<string>(deviceInfo, "DeviceID");
             // Connect opens the device so its properties can be read; this can fail for a busy or
             // unplugged device and then aborts the whole discovery.
-            var storageInfo = InvokeMethod(deviceInfo, "Connect");
+            var device = InvokeMethod(deviceInfo, "Connect");
 
             // Determinar reais capacidades consultando propriedades WIA do dispositivo.
-            var deviceProperties = InvokeProperty<object>(storageInfo, "Properties");
+            var deviceProperties = InvokeProperty<object>(device, "Properties");
             var name = InvokeProperty<string>(InvokeIndexer(deviceProperties, "Name"), "Value");
             // SafeGetInt32 returns 0 when the property is absent, so a device without it reports
             // no feeder support.
             var canFeeder = SafeGetInt32(deviceProperties, DpsCapabilities.WIA_DPS_DEVICE_TYPE_ADF);
             // SafeGetBool returns false on any failure, so a missing property means no duplex
             // support.
-            var canDuplex = SafeGetBool(deviceProperties, DpsCapabilities.WIA_DPS_DOCUMENT_HANDLING_SELECT, "dupplex");
+            var canDuplex = SafeGetBool(deviceProperties, DpsCapabilities.WIA_DPS_DOCUMENT_HANDLING_CAPABILITIES, "dupplex");
 
             scanners.Add(new ScannerInfo
             {
@@ -113,7 +113,7 @@ internal static class WiaWrapper
             });
 
             ReleaseComObject(deviceProperties);
-            ReleaseComObject(storageInfo);
+            ReleaseComObject(device);
             ReleaseComObject(deviceInfo);
         }
 
@@ -125,7 +125,7 @@ internal static class WiaWrapper
     public static ScanPage Scan(ScannerInfo scanner, ScanSettings settings)
     {
         // Discovery already threw when WIA was missing, so a scan assumes the ProgID resolves.
-        var managerType = Type.GetTypeFromProgID(WIA_DEVICESERVICE_MANAGER)!;
+        var managerType = Type.GetTypeFromProgID(WIA_DEVICE_MANAGER)!;
         var manager = Activator.CreateInstance(managerType)!;
         object? targetDevice = null;
         object? items = null;
@@ -286,5 +286,5 @@ internal static class WiaWrapper
 internal static class DpsCapabilities
 {
     public const int WIA_DPS_DEVICE_TYPE_ADF = 2112;
-    public const int WIA_DPS_DOCUMENT_HANDLING_SELECT = 3086;
+    public const int WIA_DPS_DOCUMENT_HANDLING_CAPABILITIES = 3086;
 }
