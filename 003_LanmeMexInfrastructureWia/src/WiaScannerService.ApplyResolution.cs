@@ -8,7 +8,7 @@ public sealed partial class WiaScannerService : IWiaScanner
     private int ApplyResolution(dynamic item, dynamic device, int dpi)
     {
         SetResolutionProperties(item, dpi);
-        dynamic resolution = ReadResolution(item, dpi);
+        int resolution = ReadResolution(item, dpi);
 
         // The device may silently apply a different value, so the read-back decides whether a
         // retry is needed.

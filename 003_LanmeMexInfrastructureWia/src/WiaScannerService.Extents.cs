@@ -8,8 +8,8 @@ public sealed partial class WiaScannerService : IWiaScanner
     {
         if (dpi <= 0) return;
 
-        dynamic bedW = TryGetIntProperty(device.Properties, "Horizontal Bed Size");
-        dynamic bedH = TryGetIntProperty(device.Properties, "Vertical Bed Size");
+        int bedW = TryGetIntProperty(device.Properties, "Horizontal Bed Size");
+        int bedH = TryGetIntProperty(device.Properties, "Vertical Bed Size");
 
         // A zero or negative bed size leaves the scanner's current extents untouched.
         if (bedW <= 0 || bedH <= 0) return;
@@ -24,7 +24,7 @@ public sealed partial class WiaScannerService : IWiaScanner
         // fractions truncated.
         int yUnits = (int)((bedH / 1000.0) * dpi);
 
-        TrySetPropertyQuiet(item.Properties, "Horizontal Extent", (int)xUnits);
-        TrySetPropertyQuiet(item.Properties, "Vertical Extent", (int)yUnits);
+        TrySetPropertyQuiet(item.Properties, "Horizontal Extent", xUnits);
+        TrySetPropertyQuiet(item.Properties, "Vertical Extent", yUnits);
     }
 }

@@ -37,6 +37,6 @@ public sealed partial class WiaScannerService : IWiaScanner
         else
             _logger.Info("Resolução confirmada pelo scanner: {0} DPI.", appliedDpi);
 
-        return (int)appliedDpi;
+        return appliedDpi;
     }
 }

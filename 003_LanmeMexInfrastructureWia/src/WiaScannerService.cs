@@ -50,7 +50,7 @@ public sealed partial class WiaScannerService : IWiaScanner
                 return new ScanPage
                 {
                     ImageData = (byte[])image.FileData.BinaryData,
-                    Dpi = (int)configuredDpi
+                    Dpi = configuredDpi
                 };
             }
             finally
